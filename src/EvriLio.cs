@@ -257,7 +257,7 @@ namespace jp.co.braberen.EvriLio
         {
             ProcessStartInfo startInfo;
             startInfo = new ProcessStartInfo();
-            startInfo.FileName = fileName;
+            startInfo.FileName = Path.Combine(filePath, fileName);
             startInfo.UseShellExecute = true;
             if (authority)
             {
@@ -315,7 +315,7 @@ namespace jp.co.braberen.EvriLio
         {
             ProcessStartInfo startInfo;
             startInfo = new ProcessStartInfo();
-            startInfo.FileName = fileName;
+            startInfo.FileName = Path.Combine(filePath, fileName);
             startInfo.UseShellExecute = true;
             if (authority)
             {
