@@ -306,8 +306,25 @@ namespace jp.co.braberen.EvriLio
             [MethodImpl(MethodImplOptions.Synchronized)]
             set
             {
+                if (_m_AsyncProcess != null)
+                {
+                    _m_AsyncProcess.Exited -= m_AsyncProcess_Exited;
+                }
                 _m_AsyncProcess = value;
+                if (_m_AsyncProcess != null)
+                {
+                    _m_AsyncProcess.Exited += m_AsyncProcess_Exited;
+                }
             }
+        }
+
+        /// <summary>
+        /// プロセス終了イベント
+        /// 呼び出し元に帰る為のフラグを立てる。
+        /// </summary>
+        private static void m_AsyncProcess_Exited(object sender, EventArgs e)
+        {
+            m_EventHandled = true;
         }
 
         //プロセスを起動して完了を待つ（タイムアウトあり）場合
