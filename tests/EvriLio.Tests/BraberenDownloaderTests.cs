@@ -51,9 +51,9 @@ namespace jp.co.braberen.EvriLio.Tests
 
             Assert.Equal(0, downloader.DownloadFile(m_Server.Url("served.bin"), m_OutPath));
 
-            Assert.True(SpinWait.SpinUntil(() => downloader.Completed, WAIT_MS));
+            Assert.True(SpinWait.SpinUntil(() => downloader.Completed && progressIndex != -1, WAIT_MS));
             Assert.Equal(7, progressIndex);
-            Assert.Equal(false, isError);
+            Assert.False(isError.Value);
             Assert.Equal("ダウンロードが完了しました", message);
             Assert.Equal(m_Served, File.ReadAllBytes(m_OutPath));
             downloader.DownloadEnd();
