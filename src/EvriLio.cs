@@ -49,6 +49,10 @@ namespace jp.co.braberen.EvriLio
         /// コマンドライン
         /// </summary>
         private System.Collections.Hashtable myCmdLine = null;
+        /// <summary>
+        /// ダウンロード失敗フラグ
+        /// </summary>
+        private bool m_DownloadFailed = false;
 
         [STAThread]
         public static void Main(string[] args)  //プロジェクトのプロパティのスタートアップでMain(Sub Main)を使用する必要がある
@@ -132,6 +136,13 @@ namespace jp.co.braberen.EvriLio
             EvriLio.DownloadFile(serverUrl, ID_INSTALLER, downloadPath, FILE_UNINSTALLER);
             EvriLio.DownloadFile(serverUrl, ID_INSTALLER, downloadPath, FILE_INSTALLER);
 
+            //ダウンロードに失敗した場合はインストーラーを起動しない
+            if (EvriLio.m_DownloadFailed)
+            {
+                System.Windows.Forms.MessageBox.Show("Ｍｂｎサービスのインストールに失敗しました。");
+                return;
+            }
+
             //BraberenInstaller.exeを起動する。
             logOutputMode = "/RunAs" + " /Logoutput";
             if (server.Length > 0)
@@ -169,7 +180,10 @@ namespace jp.co.braberen.EvriLio
                 }
                 braberenDownloader.ServerUri = outServerUrl;
                 braberenDownloader.DownloadFilePath = outPath;
-                braberenDownloader.DownloadFileSync();
+                if (braberenDownloader.DownloadFileSync() != 0)
+                {
+                    m_DownloadFailed = true;
+                }
                 System.Threading.Thread.Sleep(1000);
             }
         }

@@ -18,14 +18,18 @@ namespace jp.co.braberen.EvriLio.Tests
             m_Server = server;
         }
 
-        [Fact]
-        public void Main_DownloadsTheInstallerFilesAndStartsTheInstaller()
+        private const string INSTALL_PATH = "/Braberen/Install";
+        private static readonly string ARGS_FILE = Path.Combine(INSTALL_PATH, "installer-args.txt");
+        private static readonly string[] FILES = typeof(EvriLio).GetFields(BindingFlags.NonPublic | BindingFlags.Static)
+            .Where(f => f.IsLiteral && f.Name.StartsWith("FILE_")).Select(f => (string)f.GetRawConstantValue()).ToArray();
+
+        /// <summary>
+        /// withheld 以外のファイルを配布し、EvriLio を起動する
+        /// </summary>
+        private Process Run(string withheld)
         {
             string baseDir = AppDomain.CurrentDomain.BaseDirectory;
-            string[] files = typeof(EvriLio).GetFields(BindingFlags.NonPublic | BindingFlags.Static)
-                .Where(f => f.IsLiteral && f.Name.StartsWith("FILE_")).Select(f => (string)f.GetRawConstantValue()).ToArray();
-            Assert.Equal(18, files.Length);
-            foreach (string file in files)
+            foreach (string file in FILES)
             {
                 string served = Path.Combine(m_Server.Folder, "Installer", file);
                 if (file.StartsWith("BraberenInstaller.exe"))
@@ -37,23 +41,49 @@ namespace jp.co.braberen.EvriLio.Tests
                     File.WriteAllText(served, "served " + file);
                 }
             }
+            if (withheld != null)
+            {
+                File.Delete(Path.Combine(m_Server.Folder, "Installer", withheld));
+            }
 
             ProcessStartInfo startInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(baseDir, "EvriLio.exe") + "\" /SERVER=127.0.0.1:" + m_Server.Port + " /OFFSECURE");
             startInfo.UseShellExecute = false;
             startInfo.WorkingDirectory = m_Server.Folder;
             startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
-            using (Process evriLio = Process.Start(startInfo))
+            return Process.Start(startInfo);
+        }
+
+        [Fact]
+        public void Main_DownloadsTheInstallerFilesAndStartsTheInstaller()
+        {
+            Assert.Equal(18, FILES.Length);
+            using (Process evriLio = Run(null))
             {
                 Assert.True(evriLio.WaitForExit(120000), "EvriLio did not end");
             }
 
-            foreach (string file in files)
+            foreach (string file in FILES)
             {
-                Assert.Equal(File.ReadAllBytes(Path.Combine(m_Server.Folder, "Installer", file)), File.ReadAllBytes(Path.Combine("/Braberen/Install", file)));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(m_Server.Folder, "Installer", file)), File.ReadAllBytes(Path.Combine(INSTALL_PATH, file)));
             }
-            string argsFile = "/Braberen/Install/installer-args.txt";
-            Assert.True(SpinWait.SpinUntil(() => File.Exists(argsFile) && File.ReadAllLines(argsFile).Length == 4, 30000), "the installer did not start");
-            Assert.Equal(new[] { "/RunAs", "/Logoutput", "/server=127.0.0.1:" + m_Server.Port, "/OFFSECURE" }, File.ReadAllLines(argsFile));
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(ARGS_FILE) && File.ReadAllLines(ARGS_FILE).Length == 4, 30000), "the installer did not start");
+            Assert.Equal(new[] { "/RunAs", "/Logoutput", "/server=127.0.0.1:" + m_Server.Port, "/OFFSECURE" }, File.ReadAllLines(ARGS_FILE));
+        }
+
+        [Fact]
+        public void Main_DoesNotStartTheInstallerWhenADownloadFails()
+        {
+            using (Process evriLio = Run("MySql.Data.dll"))
+            {
+                //画面があればメッセージボックスで止まっている
+                if (!evriLio.WaitForExit(60000))
+                {
+                    evriLio.Kill();
+                }
+            }
+
+            Assert.True(File.Exists(Path.Combine(INSTALL_PATH, "BraberenInstaller.exe")));
+            Assert.False(SpinWait.SpinUntil(() => File.Exists(ARGS_FILE), 10000), "the installer started");
         }
     }
 }
