@@ -73,6 +73,7 @@ namespace jp.co.braberen.EvriLio
                     return ret;
                 }
                 m_CompletedFlg = false;
+                m_CancelFlg = false;
                 Uri luri = new Uri(m_ServerUri);
                 m_WebClient.DownloadFileAsync(luri, m_DownloadFilePath);
                 ret = 0;

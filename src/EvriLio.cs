@@ -79,7 +79,7 @@ namespace jp.co.braberen.EvriLio
             else
             {
                 //サーバーのプロトコルを設定
-                serverUrl = "https://" + server;
+                serverUrl = "https://" + server.Replace("https://", "");
             }
             //SSLを使用しない場合はhttpプロトコルを設定する
             if (offsecure)
@@ -184,6 +184,7 @@ namespace jp.co.braberen.EvriLio
                 {
                     m_DownloadFailed = true;
                 }
+                braberenDownloader.DownloadEnd();
                 System.Threading.Thread.Sleep(1000);
             }
         }
@@ -233,7 +234,7 @@ namespace jp.co.braberen.EvriLio
                         }
 
                         //配列へ格納
-                        myCmdLine.Add(wkKey.ToUpper(), wkValue);
+                        myCmdLine[wkKey.ToUpper()] = wkValue;
                     }
                 }
                 retCode = 0;
@@ -393,6 +394,7 @@ namespace jp.co.braberen.EvriLio
             {
                 if (m_AsyncProcess != null)
                 {
+                    m_AsyncProcess.Dispose();
                     m_AsyncProcess = null;
                 }
             }
