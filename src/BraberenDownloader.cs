@@ -48,8 +48,7 @@ namespace jp.co.braberen.EvriLio
         {
             m_ServerUri = serverUri;
             m_DownloadFilePath = downloadFilePath;
-            int ret = DownloadFile();
-            return ret;
+            return DownloadFile();
         }
 
         /// <summary>
@@ -74,8 +73,7 @@ namespace jp.co.braberen.EvriLio
                 }
                 m_CompletedFlg = false;
                 m_CancelFlg = false;
-                Uri luri = new Uri(m_ServerUri);
-                m_WebClient.DownloadFileAsync(luri, m_DownloadFilePath);
+                m_WebClient.DownloadFileAsync(new Uri(m_ServerUri), m_DownloadFilePath);
                 ret = 0;
             }
             catch (Exception ex)
@@ -99,8 +97,7 @@ namespace jp.co.braberen.EvriLio
         {
             m_ServerUri = serverUri;
             m_DownloadFilePath = downloadFilePath;
-            int ret = DownloadFileSync();
-            return ret;
+            return DownloadFileSync();
         }
 
 
@@ -124,8 +121,7 @@ namespace jp.co.braberen.EvriLio
                     ret = 2; //ＤＬファイルパスなし
                     return ret;
                 }
-                Uri luri = new Uri(m_ServerUri);
-                m_WebClient.DownloadFile(luri, m_DownloadFilePath);
+                m_WebClient.DownloadFile(new Uri(m_ServerUri), m_DownloadFilePath);
                 ret = 0;
             }
             catch (Exception ex)
