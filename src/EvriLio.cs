@@ -66,7 +66,7 @@ namespace jp.co.braberen.EvriLio
             bool offsecure;
             string serverUrl;
             string downloadPath;
-            string logOutputMode;
+            string installerArgs;
 
             //パラメータの解析
             bool offsecurebl = false;
@@ -144,16 +144,16 @@ namespace jp.co.braberen.EvriLio
             }
 
             //BraberenInstaller.exeを起動する。
-            logOutputMode = "/RunAs" + " /Logoutput";
+            installerArgs = "/RunAs" + " /Logoutput";
             if (server.Length > 0)
             {
-                logOutputMode += " /server=\"" + server.Replace("https://", "").Replace("\"", "") + "\"";
+                installerArgs += " /server=\"" + server.Replace("https://", "").Replace("\"", "") + "\"";
             }
             if (offsecure)
             {
-                logOutputMode += " /OFFSECURE";
+                installerArgs += " /OFFSECURE";
             }
-            EvriLio.ProcessExec(downloadPath, FILE_INSTALLER, logOutputMode, true, ProcessWindowStyle.Normal);
+            EvriLio.ProcessExec(downloadPath, FILE_INSTALLER, installerArgs, true, ProcessWindowStyle.Normal);
 
             return;
         }
